@@ -29,7 +29,7 @@ namespace Microsoft.Web.WebView2.Core
   public class CoreWebView2
   {
     public readonly CoreWebView2Settings Settings = new();
-    public string Source = "about:blank";
+    public string Source = "";
     public string? MappedHost, MappedFolder;
     public readonly List<string> Filters = new(), Scripts = new(), Posted = new();
     public EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;

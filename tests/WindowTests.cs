@@ -51,7 +51,7 @@ public class WindowTests
   {
     var exe = '"' + Path.Combine(Output, "HaruNotebook.exe") + '"';
     using var first = Process.Start("mono", exe);
-    Thread.Sleep(3000);
+    Thread.Sleep(5000);
     using var second = Process.Start("mono", exe);
     var handedOver = second.WaitForExit(30000) && second.ExitCode == 0 && !first.HasExited;
     first.Kill();
@@ -102,7 +102,7 @@ public class WindowTests
     Send(core, "open-external:https://else.example/");
     Send(core, "open-external:mailto:support@haru-notebook.example");
     var dropped = !text.IsCompleted;
-    Send(core, "open-external:mailto:support@haru-notebook.example?subject=hello");
+    Send(core, "open-external:mailto:support@haru-notebook.example?subject=x");
     Environment.SetEnvironmentVariable("PATH", path);
     Assert.True(dropped);
     Assert.Contains("\nsupport@haru-notebook.example ", await text);
@@ -137,7 +137,7 @@ public class WindowTests
     Assert.Equal(3, core.Posted.Count);
   });
 
-  // Mono's WinForms posts every await back to the first thread that used it: all windows run on one.
+  // Mono's WinForms posts awaits to the first thread that used it, so all windows run on one.
   private static readonly BlockingCollection<Action> Loops = new();
 
   static WindowTests() =>

@@ -11,8 +11,7 @@
     if (answers[e.data]) document.getElementById('status').textContent = answers[e.data];
   });
   document.addEventListener('DOMContentLoaded', function () {
-    var planner = document.getElementById('planner');
-    var height = 0;
+    var planner = document.getElementById('planner'), height = 0;
     new ResizeObserver(function () {
       var next = Math.ceil(planner.getBoundingClientRect().height);
       if (next !== height) post('planner-height:' + (height = next));
