@@ -1,7 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using Microsoft.VisualBasic.ApplicationServices;
 
 namespace PriraRio.HaruNotebook;
