@@ -113,11 +113,11 @@ internal sealed class NotebookWindow : Form
     // Messages are accepted only from index.html on this host. Query and fragment are ignored.
     if (!Uri.TryCreate(e.Source, UriKind.Absolute, out var source) ||
       source.GetLeftPart(UriPartial.Path) != "https://" + Host + "/index.html") return;
-    var json = e.TryGetWebMessageAsString();
-    if (json.StartsWith("planner-height:", StringComparison.Ordinal))
+    var message = e.TryGetWebMessageAsString();
+    if (message.StartsWith("planner-height:", StringComparison.Ordinal))
     {
       if (WindowState == FormWindowState.Normal &&
-        int.TryParse(json.Substring("planner-height:".Length), out var height) && height is > 0 and < 32768)
+        int.TryParse(message.Substring("planner-height:".Length), out var height) && height is > 0 and < 32768)
       {
         var area = Screen.FromControl(this).WorkingArea;
         // For example, a page height of 700 plus a 39-pixel frame gives 739. That is raised to at
@@ -130,9 +130,9 @@ internal sealed class NotebookWindow : Form
       }
       return;
     }
-    if (json.StartsWith("open-external:", StringComparison.Ordinal))
+    if (message.StartsWith("open-external:", StringComparison.Ordinal))
     {
-      var url = json.Substring("open-external:".Length);
+      var url = message.Substring("open-external:".Length);
       // Only the contact address with a query is opened; anything else is dropped.
       if (url.StartsWith(ContactMail + "?", StringComparison.Ordinal))
       {
@@ -147,7 +147,7 @@ internal sealed class NotebookWindow : Form
       }
       return;
     }
-    if (json == "start-voice-typing")
+    if (message == "start-voice-typing")
     {
       // Synthesized input goes to the foreground window, so it is sent only while this window has
       // focus.
@@ -158,8 +158,8 @@ internal sealed class NotebookWindow : Form
       return;
     }
     // These are exact prefix matches: key order and spacing must match.
-    var diaryOnly = json.StartsWith("{\"format\":\"haru-diary-backup\"", StringComparison.Ordinal);
-    var fullBackup = json.StartsWith("{\"format\":\"harugyeol-backup\"", StringComparison.Ordinal);
+    var diaryOnly = message.StartsWith("{\"format\":\"haru-diary-backup\"", StringComparison.Ordinal);
+    var fullBackup = message.StartsWith("{\"format\":\"harugyeol-backup\"", StringComparison.Ordinal);
     if (!diaryOnly && !fullBackup) return;
     // Let the WebView2 callback return before the modal dialog opens.
     await Task.Yield();
@@ -182,7 +182,7 @@ internal sealed class NotebookWindow : Form
         // The temporary file sits in the same folder, so the existing file is replaced only after
         // a complete write.
         temporary = Path.Combine(Path.GetDirectoryName(dialog.FileName)!, Path.GetRandomFileName());
-        File.WriteAllText(temporary, json);
+        File.WriteAllText(temporary, message);
         if (File.Exists(dialog.FileName)) File.Replace(temporary, dialog.FileName, null);
         else File.Move(temporary, dialog.FileName);
         // Null stops the finally block from deleting the saved file.
